@@ -542,4 +542,11 @@ namespace SolsaTor.LicenseClient
 
         #endregion
     }
+
+    /// <summary>The blocking startup gate, or the Help &gt; About management view.</summary>
+    internal enum LicenseDialogMode
+    {
+        Startup,
+        Manage
+    }
 }

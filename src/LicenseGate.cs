@@ -491,4 +491,16 @@ namespace SolsaTor.LicenseClient
 
         #endregion
     }
+
+    /// <summary>The verdicts <see cref="LicenseGate.ShowPreview"/> can show.</summary>
+    public enum LicensePreviewState
+    {
+        Trial12Days,
+        Trial1Day,
+        TrialEnded,
+        Unverified,
+        VersionNotCovered,
+        Licensed,
+        LicensedUpdateAvailable
+    }
 }

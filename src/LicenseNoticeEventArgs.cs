@@ -34,4 +34,11 @@ namespace SolsaTor.LicenseClient
         /// <summary>Set true when the notice has been handled and the default box should NOT show.</summary>
         public bool Handled { get; set; }
     }
+
+    /// <summary>What a notice announces.</summary>
+    public enum LicenseNoticeKind
+    {
+        UpdateAvailable,
+        TrialEnding
+    }
 }
