@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -385,18 +386,18 @@ namespace SolsaTor.LicenseClient.Tests
         }
 
         [Fact]
-        public void ARefusedOrUnsentActivationStoresNoKey()
+        public async Task ARefusedOrUnsentActivationStoresNoKey()
         {
             LicenseGate.Configure(Options());
 
-            ActivationResult refused = LicenseGate.ActivateAsync("KEY-2").GetAwaiter().GetResult();
+            ActivationResult refused = await LicenseGate.ActivateAsync("KEY-2");
             Assert.False(refused.Success);
             Assert.Equal("This key is not valid.", refused.Message);
             Check();
             Assert.Null(_server.Requests.Last().LicenseKey);
 
             _server.Dispose();
-            ActivationResult unsent = LicenseGate.ActivateAsync("KEY-2").GetAwaiter().GetResult();
+            ActivationResult unsent = await LicenseGate.ActivateAsync("KEY-2");
             Assert.False(unsent.Success);
             Assert.Contains("could not be reached", unsent.Message);
         }
