@@ -298,8 +298,9 @@ namespace SolsaTor.LicenseClient
                     "The license server has never been reached from this computer.", null);
             }
 
-            int daysAway = (int)(DateTime.UtcNow - lastContact).TotalDays;
-            if (DateTime.UtcNow - lastContact > TimeSpan.FromDays(_options.DaysOffline))
+            TimeSpan away = DateTime.UtcNow - lastContact;
+            int daysAway = (int)away.TotalDays;
+            if (away > TimeSpan.FromDays(_options.DaysOffline))
             {
                 return LicenseStatus.Unverified(
                     "The license server has not been reached for " + daysAway + " days; the limit is "
