@@ -1,14 +1,12 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Management;
 using System.Net.Http;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading.Tasks;
-using Microsoft.Win32;
 
 namespace SolsaTor.LicenseClient
 {

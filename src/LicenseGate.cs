@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Runtime.Serialization.Json;
 using System.Windows.Forms;
 
 namespace SolsaTor.LicenseClient
