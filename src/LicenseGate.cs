@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace SolsaTor.LicenseClient
@@ -144,7 +145,7 @@ namespace SolsaTor.LicenseClient
         #region Check and activate
 
         /// <summary>Runs one check. Always updates <see cref="Current"/>.</summary>
-        public static async System.Threading.Tasks.Task<LicenseStatus> CheckAsync()
+        public static async Task<LicenseStatus> CheckAsync()
         {
             EnsureConfigured();
             // ConfigureAwait(false) here means Current may be assigned on a thread-pool thread.
@@ -158,7 +159,7 @@ namespace SolsaTor.LicenseClient
         /// Hands a freshly pasted license string to the server, to be activated on this machine.
         /// If it succeeds, run a check to get a fresh verdict.
         /// </summary>
-        public static System.Threading.Tasks.Task<ActivationResult> ActivateAsync(string licenseString)
+        public static Task<ActivationResult> ActivateAsync(string licenseString)
         {
             EnsureConfigured();
             // Does not touch Current. The caller runs CheckAsync afterwards to obtain the new
@@ -349,7 +350,7 @@ namespace SolsaTor.LicenseClient
             }
         }
 
-        private static async System.Threading.Tasks.Task RecheckAsync(Form owner)
+        private static async Task RecheckAsync(Form owner)
         {
             // The timer keeps ticking while a check is awaited or a modal dialog is open, so later
             // ticks re-enter here and must return at once.
