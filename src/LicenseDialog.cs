@@ -481,11 +481,10 @@ namespace SolsaTor.LicenseClient
         /// </summary>
         private void ShowStatus(LicenseStatus status)
         {
-            bool notLicensed = status.VersionNotLicensed;
             // The key box shows for trial, expired and unverified states. It stays hidden when
             // licensed, for an unknown product, and when the running version is not covered.
             bool showActivation =
-                !notLicensed && status.State != LicenseState.UnknownProduct && status.State != LicenseState.Licensed;
+                !status.VersionNotLicensed && status.State != LicenseState.UnknownProduct && status.State != LicenseState.Licensed;
 
 
             lblDetail.Text = LicenseText.DetailFor(status);
@@ -506,7 +505,7 @@ namespace SolsaTor.LicenseClient
 
             // If the service didn't send a URL, just hide the link entirely.
             linkDownload.Visible = !string.IsNullOrEmpty(status.DownloadUrl)
-                && (notLicensed || status.UpdateAvailable);
+                && (status.VersionNotLicensed || status.UpdateAvailable);
 
             // Probably the most useful control at each of these points.
             btnRetry.Visible = true;

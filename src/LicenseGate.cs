@@ -191,8 +191,7 @@ namespace SolsaTor.LicenseClient
             if (IsUnattended(args))
             {
                 // No window and no hang: an unattended run only gets the verdict.
-                LicenseStatus headless = CheckAsync().GetAwaiter().GetResult();
-                return IsAllowed(headless);
+                return IsAllowed(CheckAsync().GetAwaiter().GetResult());
             }
 
             using (LicenseDialog dialog = new LicenseDialog(LicenseDialogMode.Startup))
@@ -249,8 +248,7 @@ namespace SolsaTor.LicenseClient
             // Timer.Interval is an int in milliseconds. For example, 30 days is 2,592,000,000 ms,
             // which exceeds int.MaxValue (2,147,483,647) and is clamped to about 24.8 days. The
             // 1000 ms floor turns a zero or negative interval into 1 second.
-            double ms = Math.Min(_options.RecheckInterval.TotalMilliseconds,
-                (double)int.MaxValue);
+            double ms = Math.Min(_options.RecheckInterval.TotalMilliseconds, int.MaxValue);
 
             _timer = new Timer { Interval = (int)Math.Max(1000, ms) };
             _timer.Tick += async (s, e) => { await RecheckAsync(owner); };
@@ -298,22 +296,16 @@ namespace SolsaTor.LicenseClient
                         "The license server has not been reached for 31 days; the limit is 30.",
                         DateTime.UtcNow.AddDays(-31));
                 case LicensePreviewState.VersionNotCovered:
-                {
-                    LicenseStatus s = new LicenseStatus(LicenseState.Licensed, 0,
-                        StatusSource.Server, DateTime.UtcNow, null);
-                    return VersionAdvice.Apply(s, "1.0.0.12", "1.0.0.9",
+                    return VersionAdvice.Apply(new LicenseStatus(LicenseState.Licensed, 0,
+                        StatusSource.Server, DateTime.UtcNow, null), "1.0.0.12", "1.0.0.9",
                         "https://downloads.example.invalid/Setup.exe", true);
-                }
                 case LicensePreviewState.Licensed:
                     return new LicenseStatus(LicenseState.Licensed, 0, StatusSource.Server,
                         DateTime.UtcNow, null);
                 case LicensePreviewState.LicensedUpdateAvailable:
-                {
-                    LicenseStatus s = new LicenseStatus(LicenseState.Licensed, 0,
-                        StatusSource.Server, DateTime.UtcNow, null);
-                    return VersionAdvice.Apply(s, "1.0.0.12", "1.0.0.13",
+                    return VersionAdvice.Apply(new LicenseStatus(LicenseState.Licensed, 0,
+                        StatusSource.Server, DateTime.UtcNow, null), "1.0.0.12", "1.0.0.13",
                         "https://downloads.example.invalid/Setup.exe", false);
-                }
                 default:
                     return LicenseStatus.UnknownProduct();
             }
@@ -340,8 +332,7 @@ namespace SolsaTor.LicenseClient
             {
                 // UseShellExecute lets a URL, rather than an executable path, be opened by its
                 // registered handler.
-                ProcessStartInfo info = new ProcessStartInfo(url) { UseShellExecute = true };
-                Process.Start(info);
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             }
             catch (Win32Exception)
             {
